@@ -5,8 +5,6 @@ using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
 
-using OctaveCppMathLibrary;
-
 using Xunit;
 
 namespace OctaveCppMathLibrary.Tests
