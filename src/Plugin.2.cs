@@ -153,19 +153,30 @@ namespace OctaveCppMathLibrary
 							int size = 2048;
 							byte[] data = new byte[2048];
 							FileStream fileStream = File.Create(str);
-							do
+							try
 							{
-								// Read returns 0 at the end of the entry. That last empty write is
-								// harmless and ends the loop.
-								size = (int)instance.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, obj, new object[] { data, 0, data.Length });
-								fileStream.Write(data, 0, size);
+								do
+								{
+									// Read returns 0 at the end of the entry. That last empty write is
+									// harmless and ends the loop.
+									size = (int)instance.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, obj, new object[] { data, 0, data.Length });
+									fileStream.Write(data, 0, size);
+								}
+								while (size > 0);
 							}
-							while (size > 0);
-							fileStream.Close();
+							finally
+							{
+								fileStream.Close();
+							}
 						}
 					}
 					catch (Exception ex)
 					{
+						// A partly written file is removed, so that the next start unpacks it again.
+						if (isFile && File.Exists(str))
+						{
+							File.Delete(str);
+						}
 					}
 				}
 			}

@@ -166,19 +166,29 @@ namespace OctaveCppMathLibrary
                                 int size;
                                 byte[] data = new byte[2048];
                                 FileStream streamWriter = File.Create(fileName);
-                                // The loop ends when Read returns 0; the final Write of 0 bytes
-                                // writes nothing.
-                                do 
+                                try
                                 {
-                                    size = s.Read(data, 0, data.Length);
-                                    streamWriter.Write(data, 0, size);
-                                } while (size > 0);
-                                streamWriter.Close();
+                                    // The loop ends when Read returns 0; the final Write of 0 bytes
+                                    // writes nothing.
+                                    do 
+                                    {
+                                        size = s.Read(data, 0, data.Length);
+                                        streamWriter.Write(data, 0, size);
+                                    } while (size > 0);
+                                }
+                                finally
+                                {
+                                    streamWriter.Close();
+                                }
                             }
                         }
                 }
-                catch 
+                catch (Exception e)
                 {
+                    // A partly written file is removed, so that the next start unpacks it again.
+                    LogError("[Plugin.Unzip()] {0} {1}", fileName, e.Message);
+                    if (isFile && File.Exists(fileName))
+                        File.Delete(fileName);
                 }
             }
             s.Close();
@@ -203,7 +213,7 @@ namespace OctaveCppMathLibrary
             if ( !Is64Bit && !IsRunningOnMono )
                 {
                     // Entries whose files already exist are skipped, so files already on disk are
-                    // never overwritten, and a failing entry is ignored.
+                    // never overwritten. A failing entry is logged and its partial file removed.
                     Unzip(Properties.Resources.octave, AssemblyDirectory);
                     if ( !File.Exists( CppMathLibrary ) )
                     {
