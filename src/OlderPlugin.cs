@@ -26,7 +26,7 @@ namespace OctaveCppMathLibrary
 			get
 			{
 				// A pointer size of 8 bytes means the process is 64-bit.
-				return System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)) == 8;
+				return Marshal.SizeOf(typeof(IntPtr)) == 8;
 			}
 		}
 
@@ -66,7 +66,7 @@ namespace OctaveCppMathLibrary
 				writePermission.Demand();
 				return true;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return false;
 			}
@@ -81,7 +81,7 @@ namespace OctaveCppMathLibrary
 		{
 			get
 			{
-				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyTitleAttribute), false);
+				object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyTitleAttribute), false);
 				if (attributes.Length > 0)
 				{
 					AssemblyTitleAttribute titleAttribute = (AssemblyTitleAttribute)attributes[0];
@@ -91,14 +91,14 @@ namespace OctaveCppMathLibrary
 					}
 				}
 				// This is the fallback when there is no title attribute or its title is empty.
-				return System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+				return Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().CodeBase);
 			}
 		}
 
 		public static void LogInfo(string text)
 		{
 			// When the write demand fails, the message is dropped.
-			if (!Plugin.CanWrite(Plugin.LogFile))
+			if (!CanWrite(LogFile))
 			{
 				return;
 			}
@@ -107,59 +107,59 @@ namespace OctaveCppMathLibrary
 
 		public static void LogError(string text)
 		{
-			if (!Plugin.CanWrite(Plugin.LogFile))
+			if (!CanWrite(LogFile))
 			{
 				return;
 			}
 			File.AppendAllText(LogFile, string.Format("{0} {1} [ERROR] {2}{3}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), text, Environment.NewLine), Encoding.UTF8);
 		}
 
-		public static void Unzip(byte[] ByteArray, string DestPath)
+		public static void Unzip(byte[] byteArray, string destPath)
 		{
 			// SharpZipLib is loaded from embedded bytes and driven only through reflection, so no
 			// copy of it is needed beside the plugin.
 			var assemblySharpZipLib = Assembly.Load(Properties.Resources.SharpZipLib);
-			var instance = assemblySharpZipLib.GetType("ICSharpCode.SharpZipLib.Zip.ZipInputStream");
-			var obj = Activator.CreateInstance(instance, new object[] { new MemoryStream(ByteArray) });
+			var zipInputStreamType = assemblySharpZipLib.GetType("ICSharpCode.SharpZipLib.Zip.ZipInputStream");
+			var zipInputStream = Activator.CreateInstance(zipInputStreamType, new object[] { new MemoryStream(byteArray) });
 			var zipEntryType = assemblySharpZipLib.GetType("ICSharpCode.SharpZipLib.Zip.ZipEntry");
 			object theEntry;
-			while ((theEntry = instance.InvokeMember("GetNextEntry", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, obj, null)) != null)
+			while ((theEntry = zipInputStreamType.InvokeMember("GetNextEntry", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, zipInputStream, null)) != null)
 			{
 				bool isFile = (bool)zipEntryType.GetProperty("IsFile").GetValue(theEntry, null);
 				bool isDir = (bool)zipEntryType.GetProperty("IsDirectory").GetValue(theEntry, null);
-				string str = (string)zipEntryType.GetProperty("Name").GetValue(theEntry, null);
+				string fileName = (string)zipEntryType.GetProperty("Name").GetValue(theEntry, null);
 				// Entries without a name are skipped.
-				if (!string.IsNullOrEmpty(str))
+				if (!string.IsNullOrEmpty(fileName))
 				{
-					str = Path.Combine(DestPath, str);
+					fileName = Path.Combine(destPath, fileName);
 					try
 					{
 						if (isDir)
 						{
-							if (Directory.Exists(str))
+							if (Directory.Exists(fileName))
 							{
 								continue;
 							}
-							Directory.CreateDirectory(str);
+							Directory.CreateDirectory(fileName);
 						}
 						else if (isFile)
 						{
 							// An existing file is kept, so a later start skips everything already
 							// unpacked.
-							if (File.Exists(str))
+							if (File.Exists(fileName))
 							{
 								continue;
 							}
-							int size = 2048;
+							int size;
 							byte[] data = new byte[2048];
-							FileStream fileStream = File.Create(str);
+							FileStream fileStream = File.Create(fileName);
 							try
 							{
 								do
 								{
 									// Read returns 0 at the end of the entry. That last empty write is
 									// harmless and ends the loop.
-									size = (int)instance.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, obj, new object[] { data, 0, data.Length });
+									size = (int)zipInputStreamType.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, zipInputStream, new object[] { data, 0, data.Length });
 									fileStream.Write(data, 0, size);
 								}
 								while (size > 0);
@@ -170,38 +170,38 @@ namespace OctaveCppMathLibrary
 							}
 						}
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
 						// A partly written file is removed, so that the next start unpacks it again.
-						if (isFile && File.Exists(str))
+						if (isFile && File.Exists(fileName))
 						{
-							File.Delete(str);
+							File.Delete(fileName);
 						}
 					}
 				}
 			}
-			instance.InvokeMember("Close", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, obj, null);
+			zipInputStreamType.InvokeMember("Close", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, zipInputStream, null);
 		}
 
 		public void Initialize()
 		{
-			Version thisv = Assembly.GetExecutingAssembly().GetName().Version;
-			int build = thisv.Build;
-			int revision = thisv.Revision;
+			Version assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
+			int build = assemblyVersion.Build;
+			int revision = assemblyVersion.Revision;
 			// Build counts days from this base and revision counts two-second steps. For example,
 			// revision 3600 adds 7200 seconds, which is 2 hours.
-			DateTime thatd = new DateTime(2000, 1, 1);
-			thatd = thatd.AddDays((double)build);
-			thatd = thatd.AddSeconds((double)(2 * revision));
-			LogInfo(string.Format("{0}, version {1}, {2} {3}", AssemblyTitle, thisv, thatd.ToLongDateString(), thatd.ToLongTimeString()));
+			DateTime buildDate = new DateTime(2000, 1, 1);
+			buildDate = buildDate.AddDays(build);
+			buildDate = buildDate.AddSeconds(2 * revision);
+			LogInfo(string.Format("{0}, version {1}, {2} {3}", AssemblyTitle, assemblyVersion, buildDate.ToLongDateString(), buildDate.ToLongTimeString()));
 			// This is set before the try so that GetTermsHandled and the final log line never see
 			// null when loading fails.
 			_terms = new TermInfo[0];
 
 			try
 			{
-				Unzip(OctaveCppMathLibrary.Properties.Resources.octave, AssemblyDirectory);
-				LogInfo("[Plugin.Initialize()] Is64Bit() = " + Is64Bit.ToString());
+				Unzip(Properties.Resources.octave, AssemblyDirectory);
+				LogInfo("[Plugin.Initialize()] Is64Bit() = " + Is64Bit);
 				if (Is64Bit)
 				{
 					// The unpacking above still runs on 64-bit. The catch below logs this, and
@@ -215,7 +215,7 @@ namespace OctaveCppMathLibrary
 				_terms = (TermInfo[])type.GetField("TermsHandled", BindingFlags.GetField | BindingFlags.Public | BindingFlags.Static).GetValue(null);
 				foreach (var term in _terms)
 				{
-					LogInfo(string.Format("[Plugin.Initialize()] {0}({1}) - {2}", term.Text, ((Term)term).ArgsCount, term.Description));
+					LogInfo(string.Format("[Plugin.Initialize()] {0}({1}) - {2}", term.Text, term.ArgsCount, term.Description));
 				}
 			}
 			catch (Exception ex)
@@ -234,12 +234,12 @@ namespace OctaveCppMathLibrary
 			}
 			var asm = Assembly.LoadFile(CppMathLibrary);
 			var type = asm.GetType("CppMathLibrary.Manager");
-			var _terms = (TermInfo[])type.GetField("TermsHandled", BindingFlags.GetField | BindingFlags.Public | BindingFlags.Static).GetValue(null);
-			foreach (var term in _terms)
+			var terms = (TermInfo[])type.GetField("TermsHandled", BindingFlags.GetField | BindingFlags.Public | BindingFlags.Static).GetValue(null);
+			foreach (var term in terms)
 			{
 				// A match needs the same name, the Function type and the same argument count, so
 				// an overload with another arity falls through to the next term.
-				var x = new Term(term.Text, TermType.Function, ((Term)term).ArgsCount);
+				var x = new Term(term.Text, TermType.Function, term.ArgsCount);
 				if (x.Equals(root))
 				{
 					// InvokeMember copies ref arguments back into p, so the result must be read
@@ -272,7 +272,7 @@ namespace OctaveCppMathLibrary
 			TermInfo[] terms = (TermInfo[])type.GetField("TermsHandled", BindingFlags.GetField | BindingFlags.Public | BindingFlags.Static).GetValue(null);
 			foreach (TermInfo term in terms)
 			{
-				Term x = new Term(term.Text, TermType.Function, ((Term)term).ArgsCount);
+				Term x = new Term(term.Text, TermType.Function, term.ArgsCount);
 				if (x.Equals(value))
 				{
 					// Same ref handling as the symbolic path: the result is read back from p[2].
