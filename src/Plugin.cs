@@ -203,7 +203,7 @@ namespace OctaveCppMathLibrary
             DateTime buildDate = new DateTime(2000, 1, 1).AddDays(daysSince2000 ).AddSeconds(secondsSinceMidnight * 2); 
             LogInfo("[Plugin.Initialize()] OS: {0}", Environment.OSVersion );
             LogInfo("[Plugin.Initialize()] .Net: {0}", Environment.Version );
-            LogInfo("[Plugin.Initialize()] Is64Bit() = " + Is64Bit, new object[]{});
+            LogInfo("[Plugin.Initialize()] Is64Bit() = " + Is64Bit);
             LogInfo("{0}, version {1}, {2} {3}", AssemblyTitle, assemblyVersion, buildDate.ToLongDateString(), buildDate.ToLongTimeString() ); 
             string currDir = Directory.GetCurrentDirectory();
             try
@@ -248,8 +248,8 @@ namespace OctaveCppMathLibrary
                             }
                         }
                     // NOTE: ~~~ global function list ~~~
-                    foreach (var termInfo in _functions)
-                        LogInfo("[Plugin.Initialize()] {0}({1}) - {2}", termInfo.Key.Text, termInfo.Key.ArgsCount, termInfo.Key.Description);
+                    foreach (var function in _functions)
+                        LogInfo("[Plugin.Initialize()] {0}({1}) - {2}", function.Key.Text, function.Key.ArgsCount, function.Key.Description);
                 }
             }
             catch ( Exception e )
